@@ -448,7 +448,7 @@ namespace Proxy.Mono.Common.PrxDataObject
                 {
                     bitField |= (uint)(1 << (int)format);
                 }
-                if( format > 0xc000 && hashNames != null && !hashNames.ContainsKey( format ) )
+                if( format >= 0xc000 && hashNames != null && !hashNames.ContainsKey( format ) )
                 {
                     hashNames.Add( format, s );
                 }
