@@ -14,7 +14,7 @@ using Xunit;
 // The stand-in remote, serving files made here, on a free port.
 public class Remote : IDisposable
 {
-    public const string Html = "Version:0.9\r\nStartHTML:0000000055\r\nEndHTML:0000000070\r\n<html>Hi</html>";
+    private const string Html = "Version:0.9\r\nStartHTML:0000000055\r\nEndHTML:0000000070\r\n<html>Hi</html>";
     public readonly string Dir = Directory.CreateTempSubdirectory().FullName;
     public readonly byte[] Big = new byte[200000];
     private TcpListener listener_ = new TcpListener( IPAddress.Loopback, 0 );
