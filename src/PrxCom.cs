@@ -42,8 +42,8 @@ namespace Proxy.Mono.Utility.PrxCom
         }
         public void GetField( uint k, out int v )
         {
-            object o;
-            v = fields_.TryGetValue( k, out o ) && o is int ? (int)o : 0;
+            object o = Field( k );
+            v = o is int ? (int)o : 0;
         }
         public void GetField( uint k, out uint v )
         {
@@ -53,15 +53,17 @@ namespace Proxy.Mono.Utility.PrxCom
         }
         public void GetField( uint k, out string v )
         {
-            object o;
-            fields_.TryGetValue( k, out o );
-            v = o as string;
+            v = Field( k ) as string;
         }
         public void GetField( uint k, out byte[] v )
         {
+            v = Field( k ) as byte[];
+        }
+        private object Field( uint k )
+        {
             object o;
             fields_.TryGetValue( k, out o );
-            v = o as byte[];
+            return o;
         }
     }
 }
