@@ -14,6 +14,7 @@ namespace Proxy.Mono.Example
     {
         public static async Task Main( string[] args )
         {
+            Directory.CreateDirectory( args[2] );
             ExampleDataObject o = new ExampleDataObject( args[2], Console.Out );
             await o.DelayRenderDataset( new MessageServer( args[0], int.Parse( args[1] ) ) );
 
