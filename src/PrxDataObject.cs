@@ -375,8 +375,9 @@ namespace Proxy.Mono.Common.PrxDataObject
                 int term = str.IndexOfAny( breakChars, count );
                 if( term != -1 )
                 {
-                    int start = int.Parse( str.Substring( count, term-count ));
-                    return System.Text.Encoding.UTF8.GetBytes( str.Substring( start ));                
+                    int start;
+                    if( int.TryParse( str.Substring( count, term-count ), out start ) && start >= 0 && start <= str.Length )
+                        return System.Text.Encoding.UTF8.GetBytes( str.Substring( start ));                
                 }
             }
             return buf;
@@ -390,7 +391,7 @@ namespace Proxy.Mono.Common.PrxDataObject
                     FormatEtc fc = formats_.Lookup( f );
                     if ( fc != null )
                     {
-                        if ( f.name_ == "HTML Format" && s[0] == 'V' && s[1] == 'e' && s[2] == 'r' && s[3] == 's' ) {
+                        if ( f.name_ == "HTML Format" && s.Length >= 4 && s[0] == 'V' && s[1] == 'e' && s[2] == 'r' && s[3] == 's' ) {
                             fc.data_ = StripWindowsHTMLFormatHeader( s );
                         } else {
                             fc.data_ = s;
@@ -503,7 +504,7 @@ namespace Proxy.Mono.Common.PrxDataObject
         public static MsgServer.SchemaField[] ClipboardErrorSchema = new MsgServer.SchemaField[]
         {
             new MsgServer.SchemaField( "message", 's', 0 ),
-            new MsgServer.SchemaField( "hresult", 'i', 0 )
+            new MsgServer.SchemaField( "hresult", 'i', 1 )
         }; 
     }
 }
