@@ -116,8 +116,7 @@ namespace Proxy.Mono.Common.PrxDataObject
             int i = 0;
             
             f.dwFlags = BitConverter.ToUInt32( buf, i ); i += 4;
-            var guid = new ArraySegment<byte>( buf, i, 16 );
-            f.clsid = new Guid( guid.ToArray<byte>());  i += 16;
+            f.clsid = new Guid( new ArraySegment<byte>( buf, i, 16 ).ToArray() );  i += 16;
             f.sizel_cx = BitConverter.ToInt32( buf, i ); i += 4;
             f.sizel_cy = BitConverter.ToInt32( buf, i ); i += 4;
             f.pointl_x = BitConverter.ToInt32( buf, i ); i += 4;
@@ -320,7 +319,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 
             await t.EnumerateWithCallbackAsync( cb ).ConfigureAwait( false );
 
-            Log.WriteInfo( CliprdrApi, "RenderDataViaDataset: resuming from enumerate, result {0}, data size {1}", t.Result, data?.Count() ?? 0);
+            Log.WriteInfo( CliprdrApi, "RenderDataViaDataset: resuming from enumerate, result {0}, data size {1}", t.Result, data?.Length ?? 0);
             if( t.Result == 0 && data != null )
             {
                 CacheData( cached, data );
@@ -366,7 +365,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 
         private byte[] StripWindowsHTMLFormatHeader( byte[] buf )
         {
-            string str = System.Text.Encoding.UTF8.GetString( buf );
+            string str = Encoding.UTF8.GetString( buf );
             int count = str.IndexOf( "StartHTML:");
             if( count != -1 )
             {
@@ -377,7 +376,7 @@ namespace Proxy.Mono.Common.PrxDataObject
                 {
                     int start;
                     if( int.TryParse( str.Substring( count, term-count ), out start ) && start >= 0 && start <= str.Length )
-                        return System.Text.Encoding.UTF8.GetBytes( str.Substring( start ));                
+                        return Encoding.UTF8.GetBytes( str.Substring( start ));                
                 }
             }
             return buf;
@@ -427,7 +426,7 @@ namespace Proxy.Mono.Common.PrxDataObject
             {
                 if( enumerator_ != -1 && enumerator_ < formats_.Count)
                 {
-                    f = formats_.ElementAt( enumerator_++ );
+                    f = formats_[enumerator_++];
                     return true;
                 }
             }
