@@ -29,13 +29,13 @@ namespace Proxy.Mono.Example
         public override byte[] EnumNextData( int f ) { return null; }
         public override int EndEnumData() { return 0; }
         public override int BeginEnumErrors() { return 0; }
-        public override int EnumNextError( out Record f ) { f = null; return 0; }
+        public override int EnumNextError( out Record error ) { error = null; return 0; }
         public override int EndEnumErrors() { return 0; }
 
-        public override uint FormatFromName( string f )
+        public override uint FormatFromName( string name )
         {
             uint id;
-            return ids_.TryGetValue( f, out id ) ? id : 0;
+            return ids_.TryGetValue( name, out id ) ? id : 0;
         }
         public override string FormatName( uint f )
         {
@@ -48,17 +48,17 @@ namespace Proxy.Mono.Example
             }
             return "";
         }
-        public override uint RegisterFormat( string f )
+        public override uint RegisterFormat( string name )
         {
-            if( !ids_.ContainsKey( f ) )
+            if( !ids_.ContainsKey( name ) )
             {
-                ids_.Add( f, next_++ );
+                ids_.Add( name, next_++ );
             }
-            return ids_[f];
+            return ids_[name];
         }
-        protected override Stream GetWriteStreamForFile( string f )
+        protected override Stream GetWriteStreamForFile( string filename )
         {
-            return File.Create( Path.Combine( dir_, f ) );
+            return File.Create( Path.Combine( dir_, filename ) );
         }
 
         public override InstanceLogger Log

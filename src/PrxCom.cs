@@ -13,9 +13,9 @@ namespace Proxy.Mono.Utility.PrxCom
     {
         private PrxCriticalSection crit_;
 
-        public SimpleLock( ref PrxCriticalSection c, bool f )
+        public SimpleLock( ref PrxCriticalSection c, bool enter )
         {
-            if( f )
+            if( enter )
             {
                 Monitor.Enter( c );
                 crit_ = c;

@@ -39,14 +39,14 @@ namespace Proxy.Mono.Common.PrxDataObject
         public FormatEtc()
         {
         }
-        public FormatEtc( ushort f, string s = "", int ae = -1, bool af = true, Tymed ag = Tymed.TYMED_HGLOBAL, uint ah = 1 )
+        public FormatEtc( ushort format, string name = "", int index = -1, bool local = true, Tymed tymed = Tymed.TYMED_HGLOBAL, uint aspect = 1 )
         {
-            format_ = f;
-            name_ = (format_ >= 0xc000 && format_ <= 0xffff) ? s : "";
-            index_ = ae;
-            local_ = af;
-            tymed_ = (uint)ag;
-            aspect_ = ah;
+            format_ = format;
+            name_ = (format_ >= 0xc000 && format_ <= 0xffff) ? name : "";
+            index_ = index;
+            local_ = local;
+            tymed_ = (uint)tymed;
+            aspect_ = aspect;
         }
         public void Copy( FormatEtc f )
         {
@@ -171,9 +171,9 @@ namespace Proxy.Mono.Common.PrxDataObject
             formats_ = new FormatCache();
         }
 
-        public static uint GetFieldIndex( MsgServer.SchemaField[] f, string s )
+        public static uint GetFieldIndex( MsgServer.SchemaField[] schema, string name )
         {
-            return Array.Find( f, s1 => s == s1.name ).key;
+            return Array.Find( schema, field => name == field.name ).key;
         }
 
         // Overrides
@@ -183,22 +183,22 @@ namespace Proxy.Mono.Common.PrxDataObject
         public abstract int EndEnumData();
         // System provided errors
         public abstract int BeginEnumErrors();
-        public abstract int EnumNextError( out Record f );
+        public abstract int EnumNextError( out Record error );
         public abstract int EndEnumErrors();
 
-        public abstract uint FormatFromName( string f );
+        public abstract uint FormatFromName( string name );
         public abstract string FormatName( uint f );
-        public abstract uint RegisterFormat( string f );
-        protected abstract Stream GetWriteStreamForFile( string f );
+        public abstract uint RegisterFormat( string name );
+        protected abstract Stream GetWriteStreamForFile( string filename );
 
         public abstract InstanceLogger Log
         {
             get;
         }
 
-        public async Task<int> DelayRenderDataset( MsgServer.MessageServer f )
+        public async Task<int> DelayRenderDataset( MsgServer.MessageServer server )
         {
-            msgserver_ = f;
+            msgserver_ = server;
             if( msgserver_ == null )
             {
                 return 0;
@@ -332,17 +332,17 @@ namespace Proxy.Mono.Common.PrxDataObject
         }
 
         // caller supplies list of format/medium pairs
-        public int DelayRenderData( uint f, string s, uint ae, uint af, uint ag, int ah, bool ai )
+        public int DelayRenderData( uint format, string name, uint aspect, uint tymed, uint size, int index, bool local )
         {
             FormatEtc fmtetc = new FormatEtc();
-            fmtetc.format_ = (ushort)f;
-            fmtetc.name_ = s;
-            fmtetc.aspect_ = ae;
-            fmtetc.tymed_ = af;
-            fmtetc.size_ = ag;
-            fmtetc.index_ = ah;
+            fmtetc.format_ = (ushort)format;
+            fmtetc.name_ = name;
+            fmtetc.aspect_ = aspect;
+            fmtetc.tymed_ = tymed;
+            fmtetc.size_ = size;
+            fmtetc.index_ = index;
             fmtetc.data_ = null;
-            fmtetc.local_ = ai;
+            fmtetc.local_ = local;
             return DelayRenderData( fmtetc );
         }
 
@@ -381,7 +381,7 @@ namespace Proxy.Mono.Common.PrxDataObject
             }
             return buf;
         }
-        public int CacheData( FormatEtc f, byte[] s )
+        public int CacheData( FormatEtc f, byte[] data )
         {
             try
             {
@@ -390,10 +390,10 @@ namespace Proxy.Mono.Common.PrxDataObject
                     FormatEtc fc = formats_.Lookup( f );
                     if ( fc != null )
                     {
-                        if ( f.name_ == "HTML Format" && s.Length >= 4 && s[0] == 'V' && s[1] == 'e' && s[2] == 'r' && s[3] == 's' ) {
-                            fc.data_ = StripWindowsHTMLFormatHeader( s );
+                        if ( f.name_ == "HTML Format" && data.Length >= 4 && data[0] == 'V' && data[1] == 'e' && data[2] == 'r' && data[3] == 's' ) {
+                            fc.data_ = StripWindowsHTMLFormatHeader( data );
                         } else {
-                            fc.data_ = s;
+                            fc.data_ = data;
                         }
                     }
                 }
@@ -438,10 +438,10 @@ namespace Proxy.Mono.Common.PrxDataObject
 
         private static readonly Tymed [] SupportedMedia = { Tymed.TYMED_HGLOBAL, Tymed.TYMED_ISTREAM, Tymed.TYMED_ENHMF, Tymed.TYMED_MFPICT };
 
-        protected uint MapFormats( string [] f, Dictionary<uint,string> hashNames=null)
+        protected uint MapFormats( string [] names, Dictionary<uint,string> hashNames=null)
         {
             uint bitField = 0;
-            foreach( var s in f )
+            foreach( var s in names )
             {
                 uint format = FormatFromName( s );
                 if( format > 0 && format < 32 )
